@@ -58,13 +58,21 @@ namespace Lantedor.Archiver.Encryption.Tests
             return keys;
         }
 
-        private void RestartWithTimerEverySecond()
+        /// <summary>
+        /// A new key store whose timer checks every second, holding a key of m_encoder that expires after one second.
+        /// </summary>
+        private void RestartWithAKeyChangingEverySecond()
         {
             m_keys.Dispose();
             var frequency = ArchiverCollectionStaticConfiguration.Instance.EncryptionKeyTimerUpdateFrequency;
             ArchiverCollectionStaticConfiguration.Instance.EncryptionKeyTimerUpdateFrequency = 1;
             m_keys = Watch(new EncryptionKeyCollection());
             ArchiverCollectionStaticConfiguration.Instance.EncryptionKeyTimerUpdateFrequency = frequency;
+
+            var collection = Collection(Certificate("alpha"));
+            collection.EncryptionKeyChangeFrequency = 1;
+            Register(collection);
+            Discover();
         }
 
         private bool WaitForKey(uint mki, double seconds)
@@ -222,11 +230,7 @@ namespace Lantedor.Archiver.Encryption.Tests
         [Fact]
         public void TimerReplacesAnExpiredKey()
         {
-            RestartWithTimerEverySecond();
-            var collection = Collection(Certificate("alpha"));
-            collection.EncryptionKeyChangeFrequency = 1;
-            Register(collection);
-            Discover();
+            RestartWithAKeyChangingEverySecond();
 
             Assert.True(WaitForKey(2, 10));
         }
@@ -324,15 +328,12 @@ namespace Lantedor.Archiver.Encryption.Tests
         [Fact]
         public void DisposeStopsTheTimer()
         {
-            RestartWithTimerEverySecond();
-            var collection = Collection(Certificate("alpha"));
-            collection.EncryptionKeyChangeFrequency = 1;
-            Register(collection);
-            Discover();
+            RestartWithAKeyChangingEverySecond();
 
             m_keys.Dispose();
+            var lastMki = m_keyEvents.Max(e => e.EncryptionKeyId);
 
-            Assert.False(WaitForKey(2, 2.5));
+            Assert.False(WaitForKey(lastMki + 1, 2.5));
         }
     }
 }
