@@ -190,9 +190,10 @@ namespace Lantedor.Archiver.Encryption.Tests
             Register(collection);
             Discover();
 
-            var key = m_keys.GetEncryptionKeyInformation(m_encoder, m_encoder, bravo.Id).Key;
+            var information = m_keys.GetEncryptionKeyInformation(m_encoder, m_encoder, bravo.Id);
+            var key = information.Key;
 
-            Assert.Equal(new[] { alpha.Id, bravo.Id }, m_keys.GetEncryptionKeyInformation(m_encoder, m_encoder, bravo.Id).Certificates.Select(c => c.Item1));
+            Assert.Equal(new[] { alpha.Id, bravo.Id }, information.Certificates.Select(c => c.Item1));
             Assert.True(key.UseOaep);
             Assert.ThrowsAny<CryptographicException>(() => ((RSACryptoServiceProvider)Pfx("alpha").PrivateKey).Decrypt(key.DecryptionKeys[1], true));
             var bytes = key.EncryptedKey;
