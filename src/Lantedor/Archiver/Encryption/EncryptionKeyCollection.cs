@@ -11,7 +11,6 @@ using Lantedor.VideoSurveillance.Common.Crypto;
 using Lantedor.VideoSurveillance.Common.Enumerations;
 using Lantedor.VideoSurveillance.StreamProvider.Playback.Common.Data;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -311,7 +310,7 @@ namespace Lantedor.Archiver.Encryption
                     {
                         var encoderCollection = CreateOrGetEncryptionKeyEncoderCollection(videoEncoder.Guid);
 
-                        encoderCollection.Streams = EnumerableExtras.Distinct(videoEncoder.StreamUsages.Values).ToList();
+                        encoderCollection.Streams = videoEncoder.StreamUsages.Values.Distinct().ToList();
 
                         encoderCollection.StreamUsages =
                             videoEncoder.StreamUsages.ToDictionary(x => x.Key, y => y.Value);
@@ -320,7 +319,7 @@ namespace Lantedor.Archiver.Encryption
                         encoders.Add(encoderCollection);
                     }
 
-                    UpdateCollection(EnumerableExtras.Distinct(c));
+                    UpdateCollection(c.Distinct());
 
                     UpdateKeys(encoders);
                 }
@@ -357,7 +356,7 @@ namespace Lantedor.Archiver.Encryption
                         encoders.Add(encoderCollection);
                     }
 
-                    UpdateCollection(EnumerableExtras.Distinct(archiverCollections));
+                    UpdateCollection(archiverCollections.Distinct());
 
                     UpdateKeys(encoders);
                 }
@@ -811,7 +810,7 @@ namespace Lantedor.Archiver.Encryption
                 }
             }
 
-            return EnumerableExtras.Distinct(collectionList).ToList();
+            return collectionList.Distinct().ToList();
         }
 
         /// <summary>
@@ -849,7 +848,7 @@ namespace Lantedor.Archiver.Encryption
 
             ValidateReadLockHeld();
 
-            foreach (StreamUsage streamType in EnumerableExtras.Cast<StreamUsage>((ICollection)Enum.GetValues(typeof(StreamUsage))))
+            foreach (StreamUsage streamType in Enum.GetValues(typeof(StreamUsage)).Cast<StreamUsage>())
             {
                 var roc = encoderCollection.StreamUsages.Any() ? encoderCollection.StreamUsages[streamType] : encoderCollection.EncoderGuid;
 
