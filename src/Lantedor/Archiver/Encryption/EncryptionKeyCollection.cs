@@ -854,7 +854,7 @@ namespace Lantedor.Archiver.Encryption
 
                 if (encoderCollection.StreamRoc.TryGetValue(roc, out var value))
                 {
-                    rocValues.Add(new Roc(streamType, value.Item1, value.Item2));
+                    rocValues.Add(new Roc(streamType, value.RocValue, value.RocRef));
                 }
                 else
                 {
