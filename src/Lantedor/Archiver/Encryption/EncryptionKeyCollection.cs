@@ -220,14 +220,14 @@ namespace Lantedor.Archiver.Encryption
         {
             using (m_readWriteLock.ReadLock())
             {
-                var encodercollection = GetEncryptionKeyEncoderCollection(collectionId, elementaryId);
+                var encoderCollection = GetEncryptionKeyEncoderCollection(collectionId, elementaryId);
 
                 var guid = collectionId.TransformEncoderGuid(CameraHelper.VideoEncoderGuidTypes.Settings);
 
                 var archiver = GetArchiverCollection(guid);
 
-                var mki = GetMki(encodercollection);
-                var roc = GetRoc(encodercollection);
+                var mki = GetMki(encoderCollection);
+                var roc = GetRoc(encoderCollection);
                 var certificateThumbprint = new List<Tuple<Guid, string>>();
 
                 if (archiver.UseChainEncryption)
@@ -241,7 +241,7 @@ namespace Lantedor.Archiver.Encryption
                     certificateThumbprint.Add(new Tuple<Guid, string>(certificateId, GetX509Certificate(certificateId)?.Thumbprint));
                 }
 
-                var encryptedKey = GetEncryptedKey(encodercollection, certificateId);
+                var encryptedKey = GetEncryptedKey(encoderCollection, certificateId);
 
                 return new EncryptionKeyContainer(mki, roc, encryptedKey?.Clone(), certificateThumbprint);
             }
@@ -289,24 +289,24 @@ namespace Lantedor.Archiver.Encryption
         {
             m_logger.Debug?.Trace("Updating keys for newly discovered encoders");
 
-            var enumerable = videoEncoders.ToList();
+            var videoEncoderList = videoEncoders.ToList();
 
             var encoders = new List<EncryptionKeyEncoderCollection>();
 
             using (m_readWriteLock.UpgradeableReadLock())
             {
-                var encoderGuids = enumerable.Select(x => x.Guid).Distinct(FairGuidComparer.Default);
+                var encoderGuids = videoEncoderList.Select(x => x.Guid).Distinct(FairGuidComparer.Default);
 
-                var c = new List<ArchiverCollection>();
+                var archiverCollections = new List<ArchiverCollection>();
 
                 foreach (var encoderGuid in encoderGuids)
                 {
-                    c.AddRange(m_archiverCollection.Values.Where(x => x.Encoders.Contains(encoderGuid)));
+                    archiverCollections.AddRange(m_archiverCollection.Values.Where(x => x.Encoders.Contains(encoderGuid)));
                 }
 
                 using (m_readWriteLock.WriteLock())
                 {
-                    foreach (var videoEncoder in enumerable)
+                    foreach (var videoEncoder in videoEncoderList)
                     {
                         var encoderCollection = CreateOrGetEncryptionKeyEncoderCollection(videoEncoder.Guid);
 
@@ -319,7 +319,7 @@ namespace Lantedor.Archiver.Encryption
                         encoders.Add(encoderCollection);
                     }
 
-                    UpdateCollection(c.Distinct());
+                    UpdateCollection(archiverCollections.Distinct());
 
                     UpdateKeys(encoders);
                 }
@@ -803,10 +803,10 @@ namespace Lantedor.Archiver.Encryption
 
             foreach (var collection in list)
             {
-                foreach (var encoderId in collection.Encoders.Select(GetEncryptionKeyEncoderCollection)
+                foreach (var encoderCollection in collection.Encoders.Select(GetEncryptionKeyEncoderCollection)
                                                            .Where(x => x != null && IsExpired(x)))
                 {
-                    collectionList.Add(encoderId);
+                    collectionList.Add(encoderCollection);
                 }
             }
 
@@ -850,9 +850,9 @@ namespace Lantedor.Archiver.Encryption
 
             foreach (StreamUsage streamType in Enum.GetValues(typeof(StreamUsage)).Cast<StreamUsage>())
             {
-                var roc = encoderCollection.StreamUsages.Any() ? encoderCollection.StreamUsages[streamType] : encoderCollection.EncoderGuid;
+                var stream = encoderCollection.StreamUsages.Any() ? encoderCollection.StreamUsages[streamType] : encoderCollection.EncoderGuid;
 
-                if (encoderCollection.StreamRoc.TryGetValue(roc, out var value))
+                if (encoderCollection.StreamRoc.TryGetValue(stream, out var value))
                 {
                     rocValues.Add(new Roc(streamType, value.RocValue, value.RocRef));
                 }
@@ -891,15 +891,15 @@ namespace Lantedor.Archiver.Encryption
         /// <summary>
         /// Returns true if the keys of the encoder have expired. An unset expiration time counts as expired.
         /// </summary>
-        /// <param name="encodercollection">Encoder to know the next expiration time</param>
+        /// <param name="encoderCollection">Encoder to know the next expiration time</param>
         /// <returns>True if the keys have expired, else false.</returns>
-        private bool IsExpired(EncryptionKeyEncoderCollection encodercollection)
+        private bool IsExpired(EncryptionKeyEncoderCollection encoderCollection)
         {
             ValidateReadLockHeld();
 
             var now = TimeEx.UtcNow;
 
-            var nextExpiration = encodercollection.NextExpirationTime;
+            var nextExpiration = encoderCollection.NextExpirationTime;
 
             if (nextExpiration > DateTime.MinValue)
             {
