@@ -27,7 +27,7 @@ namespace Lantedor.Archiver.Encryption
     /// </summary>
     public class EncryptionKeyCollection : IDisposable
     {
-        protected readonly Diagnostics.Logging.ILogger m_logger;
+        protected readonly ILogger m_logger;
         /// <summary>
         /// Timer that update andn expired encryption master keys.
         /// </summary>
@@ -232,9 +232,9 @@ namespace Lantedor.Archiver.Encryption
 
                 if (archiver.UseChainEncryption)
                 {
-                    var certificates = archiver.EncryptionCertificates.ToDictionary(x => x.Id, x => GetX509Certificate(x.Id)).ToList().OrderBy(x => x.Value.Name);
+                    var certificates = archiver.EncryptionCertificates.ToDictionary(x => x.Id, x => GetX509Certificate(x.Id)).OrderBy(x => x.Value.Name);
 
-                    certificateThumbprint.AddRange(certificates.Select(x => new Tuple<Guid, string>(x.Key, x.Value.Thumbprint)).ToList());
+                    certificateThumbprint.AddRange(certificates.Select(x => new Tuple<Guid, string>(x.Key, x.Value.Thumbprint)));
                 }
                 else
                 {
@@ -873,7 +873,7 @@ namespace Lantedor.Archiver.Encryption
         /// <param name="type">encryption type</param>
         private void InvokeCollectionUpdated(Guid collection, List<Guid> encoders, Lantedor.VideoSurveillance.Common.Enumerations.EncryptionType type)
         {
-            this.EncryptionCollectionUpdated?.Invoke(this, new EncryptionCollectionUpdatedEventArgs(collection, encoders, type));
+            EncryptionCollectionUpdated?.Invoke(this, new EncryptionCollectionUpdatedEventArgs(collection, encoders, type));
         }
 
         /// <summary>
